@@ -1,0 +1,7 @@
+namespace MQCommonLibrary.Options;
+
+public enum SMTPAuth
+{
+    None,
+    Login
+}

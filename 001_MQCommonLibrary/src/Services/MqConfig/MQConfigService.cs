@@ -1,0 +1,74 @@
+using MQCommonLibrary.Services.MqConfig.DTO;
+using System.Text.Json;
+using CSharpFunctionalExtensions;
+
+namespace MQCommonLibrary.Services.MqConfig;
+
+public class MQConfigService
+{
+    private static readonly string _appSettingsFileName = "MQConfig.json";
+    private static readonly string _mqConfigFilePath = Path.Combine(Directory.GetCurrentDirectory(), _appSettingsFileName);
+    private static readonly SemaphoreSlim _semaphore = new (1, 1);
+
+    private static readonly JsonSerializerOptions _serializerOptions = new ()
+    {
+        WriteIndented = true,
+        ReadCommentHandling = JsonCommentHandling.Skip,
+    };
+
+    private const string CorrectClientUniqueId = "00000000-0000-0000-0000-000000000000";
+
+    public Result ConfigFileExists()
+    {
+        return File.Exists(_appSettingsFileName)
+            ? Result.Success()
+            : Result.Failure<GetMessageQueueConfigDto>($"Файл настроек \"{_appSettingsFileName}\" не существует.");
+    }
+
+    public Result<GetMessageQueueConfigDto> ReadFromConfigFile()
+    {
+        Result ConfigFileExistsResult = ConfigFileExists();
+        if (ConfigFileExistsResult.IsFailure)
+            throw new InvalidOperationException(ConfigFileExistsResult.Error);
+
+        using var stream = File.Open(_mqConfigFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+
+        var response = new GetMessageQueueConfigDto();
+
+        try
+        {
+            response = JsonSerializer.Deserialize<GetMessageQueueConfigDto>(stream, _serializerOptions);
+        }
+        catch (JsonException)
+        {
+            return Result.Failure<GetMessageQueueConfigDto>(
+                $"Содержимое файла конфигурационных настроек {_appSettingsFileName} не соответствует формату JSON.");
+        }
+
+        return Result.Success(response);
+    }
+
+    public async Task WriteToConfigFileAsync(PutMessageQueueConfigDto dto)
+    {
+        await _semaphore.WaitAsync();
+
+        try
+        {
+            using (var stream = File.Open(_mqConfigFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+            {
+                await JsonSerializer.SerializeAsync(stream, dto, _serializerOptions);
+            }
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
+    }
+
+    public Result ClientAuthorized(string clientId)
+    {
+        return CorrectClientUniqueId == clientId
+            ? Result.Success()
+            : Result.Failure($"Доступ запрещён, так как текущий пользователь не прошёл авторизацию.");
+    }
+}

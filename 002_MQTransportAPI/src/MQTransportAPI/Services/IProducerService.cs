@@ -1,0 +1,6 @@
+namespace MQTransportAPI.Services;
+
+public interface IProducerService
+{
+    void SendMessagerAsync(string topicName, string message);
+}

@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace MQHandlerLoodsmanAgent.Models;
+
+public record ErrorResponseModel
+{
+    public List<Dictionary<string, string>> Errors { get; set; } = new();
+
+    [JsonIgnore]
+    public int StatusCode { get; set; } = StatusCodes.Status400BadRequest;
+
+    [JsonIgnore]
+    public string ContentType { get; set; } = "application/json";
+}
