@@ -167,11 +167,14 @@ app.MapPut("messages/mq-config", async (PutMessageQueueConfigDto dto, HttpReques
 
     var clientAuthorized = service.ClientAuthorized(clientId!);
     if (clientAuthorized.IsFailure)
-        return request.Forbidden(clientAuthorized.Error);
+    {
+        await request.Forbidden(clientAuthorized.Error);
+        return;
+    }
 
     await service.WriteToConfigFileAsync(dto);
 
-    return request.Ok<string?>(null);
+    await request.Ok<string?>(null);
 });
 
 var mqStoreOptions = app.Services.GetRequiredService<MQStoreOptions>();

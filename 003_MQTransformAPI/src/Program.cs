@@ -68,7 +68,7 @@ app.MapGet(
 
 app.MapPost(
     pattern: "transform/result",
-    async Task<IResult> (
+    async Task<Microsoft.AspNetCore.Http.IResult> (
     TransformOptions transformOptions,
     ISourcesStorageService sourcesStorage,
     ITransformerService transformerService,

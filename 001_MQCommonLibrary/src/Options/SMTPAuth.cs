@@ -2,6 +2,7 @@ namespace MQCommonLibrary.Options;
 
 public enum SMTPAuth
 {
-    None,
-    Login
+    NoAuthentication,
+    UseAuthenticationLogin,
+    UserAuthenticationNTLM
 }

@@ -1,6 +1,11 @@
+using System.Xml.Xsl;
+
 namespace MQTransformAPI.Services;
 
 public interface ITransformerService
 {
-    public string TransformXmlMessage(string xmlMessage, string xslTemplatePath);
+    /// <summary>
+    /// Returns the transformed text for the given message, using the XSLT file at the given path.
+    /// </summary>
+    public string? TransformXmlMessage(string? xmlMessage, string xslTemplatePath);
 }
