@@ -18,16 +18,12 @@ public class CommonLibraryTests(Programs programs)
     [InlineData("mq-handler-loodsman-agent", "MQHandlerLoodsmanAgent")]
     public void EveryStart_LoadsSettingsFromConfigurationService_AndLogsToFile(string directory, string name)
     {
-        for (var i = 0; ; i++)
+        Programs.Eventually(() =>
         {
             var log = new DirectoryInfo("/var/log/welletec/loodsman/notify-service/" + directory)
                 .GetFiles(name + "*.log").MaxBy(f => f.LastWriteTimeUtc);
-            if (log?.LastWriteTimeUtc >= programs.Started && Read(log).Contains("Загрузка настроек MQ_STORE из КОД успешно завершена."))
-                return;
-
-            Assert.True(i < 100, "No log of this start in " + directory);
-            Thread.Sleep(100);
-        }
+            return log?.LastWriteTimeUtc >= programs.Started && Read(log).Contains("Загрузка настроек MQ_STORE из КОД успешно завершена.");
+        }, 100, "No log of this start in " + directory);
     }
 
     [Fact]

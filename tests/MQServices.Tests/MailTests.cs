@@ -24,8 +24,7 @@ public class MailTests(Programs programs)
     {
         var subject = Guid.NewGuid().ToString();
         var template = "Cid" + subject[..8];
-        var transformApi = new TransformApiTests(programs);
-        (await transformApi.Create("template", template + ".xsl",
+        (await programs.CreateFile("template", template + ".xsl",
             string.Format(TransformApiTests.PageTemplate, "<img src=\"cid:blank\"/><img src=\"cid:nosuch\"/>"))).EnsureSuccessStatusCode();
         try
         {

@@ -79,16 +79,28 @@ public sealed class Programs : IDisposable
     /// <summary>Waits for the mail whose subject is given.</summary>
     public SmtpMessage WaitForMail(string subject)
     {
-        for (var i = 0; i < 300; i++)
+        SmtpMessage? mail = null;
+        Eventually(() => (mail = Smtp.ReceivedEmail.FirstOrDefault(m => m.Subject == subject)) is not null, 300, "No mail with subject " + subject);
+        return mail!;
+    }
+
+    /// <summary>Creates a template or transform file through 003's {kind}/create.</summary>
+    public Task<HttpResponseMessage> CreateFile(string kind, string fileName, string content) =>
+        Http.PutAsync(TransformApi + kind + "/create",
+            new MultipartFormDataContent { { new StringContent(content), "file", fileName } });
+
+    /// <summary>Polls every 100 ms until done answers true, at most the given number of tries.</summary>
+    public static void Eventually(Func<bool> done, int tries, string failure)
+    {
+        for (var i = 0; i < tries; i++)
         {
-            var mail = Smtp.ReceivedEmail.FirstOrDefault(m => m.Subject == subject);
-            if (mail is not null)
-                return mail;
+            if (done())
+                return;
 
             Thread.Sleep(100);
         }
 
-        throw new TimeoutException("No mail with subject " + subject);
+        throw new TimeoutException(failure);
     }
 
     private void Start(string folder, string name)
@@ -103,24 +115,18 @@ public sealed class Programs : IDisposable
         _processes.Add(process);
     }
 
-    private void WaitFor(string url, Func<HttpResponseMessage, bool> ready)
-    {
-        for (var i = 0; i < 600; i++)
+    private void WaitFor(string url, Func<HttpResponseMessage, bool> ready) =>
+        Eventually(() =>
         {
             try
             {
-                if (ready(Http.GetAsync(url).Result))
-                    return;
+                return ready(Http.GetAsync(url).Result);
             }
             catch (AggregateException)
             {
+                return false;
             }
-
-            Thread.Sleep(100);
-        }
-
-        throw new TimeoutException(url + " did not start");
-    }
+        }, 600, url + " did not start");
 
     private static string FindRoot(string directory) =>
         File.Exists(Path.Combine(directory, "MQServices.slnx")) ? directory : FindRoot(Path.GetDirectoryName(directory.TrimEnd('/'))!);

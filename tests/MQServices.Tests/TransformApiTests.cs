@@ -71,7 +71,7 @@ public class TransformApiTests(Programs programs)
     {
         var content = string.Format(PageTemplate, fileName);
 
-        Assert.True((await Create(kind, fileName, content)).IsSuccessStatusCode);
+        Assert.True((await programs.CreateFile(kind, fileName, content)).IsSuccessStatusCode);
         Assert.Contains(fileName, await programs.Http.GetFromJsonAsync<string[]>(Programs.TransformApi + kind + "/list"));
         Assert.Equal(content, await programs.Http.GetStringAsync(Programs.TransformApi + kind + "/getcontent?fileName=" + fileName));
         Assert.True((await programs.Http.DeleteAsync(Programs.TransformApi + kind + "/delete?fileName=" + fileName)).IsSuccessStatusCode);
@@ -83,7 +83,7 @@ public class TransformApiTests(Programs programs)
     [InlineData("transform", "wrong.xsl")]
     public async Task Files_CreateRefusesOtherExtension_DeleteOfMissingIs404(string kind, string fileName)
     {
-        Assert.Equal(HttpStatusCode.BadRequest, (await Create(kind, fileName, "<x/>")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await programs.CreateFile(kind, fileName, "<x/>")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await programs.Http.DeleteAsync(Programs.TransformApi + kind + "/delete?fileName=" + fileName)).StatusCode);
     }
 
@@ -101,10 +101,6 @@ public class TransformApiTests(Programs programs)
 
         Assert.Equal(status, model.StatusCode);
     }
-
-    public async Task<HttpResponseMessage> Create(string kind, string fileName, string content) =>
-        await programs.Http.PutAsync(Programs.TransformApi + kind + "/create",
-            new MultipartFormDataContent { { new StringContent(content), "file", fileName } });
 
     private async Task<string> Transform(string message)
     {
