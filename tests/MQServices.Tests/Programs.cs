@@ -109,6 +109,7 @@ public sealed class Programs : IDisposable
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+            Environment = { ["MQ_CONFIG_CLIENT_ID"] = TransportApiTests.ClientId },
         })!;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();

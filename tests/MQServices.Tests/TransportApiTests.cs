@@ -13,7 +13,7 @@ namespace MQServices.Tests;
 [Collection(nameof(Programs))]
 public class TransportApiTests(Programs programs)
 {
-    private const string ClientId = "00000000-0000-0000-0000-000000000000";
+    public const string ClientId = "3f2504e0-4f89-11d3-9a0c-0305e82c3301";
 
     private static readonly string MQConfigPath = Path.Combine(Programs.OutputFolder("002_MQTransportAPI"), "MQConfig.json");
 
@@ -89,6 +89,7 @@ public class TransportApiTests(Programs programs)
     {
         Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Put, "wrong", JsonContent.Create(new JsonObject()))).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "wrong")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "00000000-0000-0000-0000-000000000000")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Send(HttpMethod.Get, ClientId)).StatusCode);
         try
         {

@@ -28,7 +28,7 @@ public static class WebApplicationBuilderExtensions
                 retainedFileCountLimit: hostContext.Configuration.GetValue(
                     "Serilog:RetainedFileCountLimit",
                     7),
-                outputTemplate: "{Timestamp:HH:mm:ss:ms}\t[{Level:u4}] {SourceContext:l}:{NewLine}\t{Message}{NewLine}{Exception}");
+                outputTemplate: "{Timestamp:HH:mm:ss:fff}\t[{Level:u4}] {SourceContext:l}:{NewLine}\t{Message}{NewLine}{Exception}");
         });
     }
 }

@@ -1,3 +1,4 @@
+using MQCommonLibrary.Options;
 using MQCommonLibrary.Services.MqConfig.DTO;
 using System.Text.Json;
 using CSharpFunctionalExtensions;
@@ -16,7 +17,12 @@ public class MQConfigService
         ReadCommentHandling = JsonCommentHandling.Skip,
     };
 
-    private const string CorrectClientUniqueId = "00000000-0000-0000-0000-000000000000";
+    private readonly string _correctClientUniqueId;
+
+    public MQConfigService(EnvironmentVariablesOptions environmentVariablesOptions)
+    {
+        _correctClientUniqueId = environmentVariablesOptions.MQ_CONFIG_CLIENT_ID;
+    }
 
     public Result ConfigFileExists()
     {
@@ -67,7 +73,7 @@ public class MQConfigService
 
     public Result ClientAuthorized(string clientId)
     {
-        return CorrectClientUniqueId == clientId
+        return _correctClientUniqueId == clientId
             ? Result.Success()
             : Result.Failure($"Доступ запрещён, так как текущий пользователь не прошёл авторизацию.");
     }
