@@ -80,12 +80,12 @@ app.MapPost(
         var xmlMessage = System.Xml.Linq.XDocument.Parse(await reader.ReadToEndAsync());
 
         var tagName = transformOptions.TemplateNameXmlTag;
-        var rootTemplatePath = Path.Combine(sourcesStorage.GetTemplatesSourcePath(), xmlMessage.Descendants(tagName).First().Value + ".xsl");
         var defaultTemplatePath = Path.Combine(sourcesStorage.GetTemplatesSourcePath(), transformOptions.DefaultTemplateName + ".xsl");
 
         string? transformResult = null;
         try
         {
+            var rootTemplatePath = Path.Combine(sourcesStorage.GetTemplatesSourcePath(), xmlMessage.Descendants(tagName).First().Value + ".xsl");
             var templatesFullPath = Path.GetFullPath(sourcesStorage.GetTemplatesSourcePath());
             if (!Path.EndsInDirectorySeparator(templatesFullPath))
             {

@@ -48,11 +48,12 @@ public class TransformApiTests(Programs programs)
     }
 
     [Fact]
-    public async Task TransformResult_FallsBackToDefault_ForUnknownTemplateOrOneOutsideItsFolder()
+    public async Task TransformResult_FallsBackToDefault_ForMissingOrUnknownTemplateOrOneOutsideItsFolder()
     {
         await File.WriteAllTextAsync(Path.Combine(OutputFolder, "outside.xsl"), string.Format(PageTemplate, "outside"));
         try
         {
+            Assert.Contains("<h3>untagged</h3>", await Transform("<message><subject>untagged</subject></message>"));
             Assert.Contains("<h3>unknown</h3>", await Transform("<message><notiname>NoSuchTemplate</notiname><subject>unknown</subject></message>"));
             Assert.Contains("<h3>outside</h3>", await Transform("<message><notiname>../outside</notiname><subject>outside</subject></message>"));
             Assert.Equal(HttpStatusCode.BadRequest,
