@@ -1,3 +1,10 @@
+using System.Diagnostics;
+using Microsoft.Extensions.Logging.Abstractions;
+using MQCommonLibrary.Options;
+using MQCommonLibrary.Services;
+using MQHandlerMail.ErrorHandler;
+using MQHandlerMail.Options;
+using MQHandlerMail.Services;
 using Xunit;
 
 namespace MQServices.Tests;
@@ -40,5 +47,32 @@ public class MailTests(Programs programs)
         {
             await programs.Http.DeleteAsync(Programs.TransformApi + "template/delete?fileName=" + template + ".xsl");
         }
+    }
+
+    [Fact]
+    public void MessageHandlerService_ClosesConnectionOfFailedAttempt()
+    {
+        var vhost = "no-configure-" + Guid.NewGuid();
+        Rabbitmqctl("add_vhost", vhost);
+        Rabbitmqctl("set_permissions", "-p", vhost, "guest", "^$", ".*", ".*");
+        var service = new MessageHandlerService(new MessageHandlerOptions(), NullLogger<MessageHandlerService>.Instance,
+            new ErrorHandler(NullLogger<ErrorHandler>.Instance), null!,
+            new RabbitMQConnectionService(new MQConnectionOptions { UserName = "guest", VirtualHost = vhost }, new MQStoreOptions()));
+
+        service.StartService();
+        Thread.Sleep(2000);
+        var connections = Rabbitmqctl("list_connections", "vhost");
+        Rabbitmqctl("delete_vhost", vhost);
+
+        Assert.DoesNotContain(vhost, connections);
+        service.StopService();
+    }
+
+    private static string Rabbitmqctl(params string[] arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo("rabbitmqctl", arguments) { RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
     }
 }

@@ -96,8 +96,7 @@ public class MessageHandlerService : IMessageHandlerService, IDisposable
         _logger.LogInformation("Message Handler Service running...");
 
         bool restart = true;
-        // Each failed attempt creates a fresh connection; earlier ones from a failed attempt are
-        // overwritten, not closed here.
+        // Each failed attempt closes its connection before the next attempt creates a fresh one.
         while (restart && !cancellationToken.IsCancellationRequested)
         {
             try
@@ -141,6 +140,9 @@ public class MessageHandlerService : IMessageHandlerService, IDisposable
             catch (Exception ex)
             {
                 _errorHandler.HandleError(ex);
+                _connection?.Dispose();
+                _channel = null;
+                _connection = null;
 
                 _logger.LogWarning("Сonnection attempt failed. Next retry after 5 seconds...");
                 // Cancellation during this delay throws and ends the loop.
