@@ -1,5 +1,3 @@
-using System.Xml.Xsl;
-
 namespace MQTransformAPI.Services;
 
 public interface ITransformerService
