@@ -62,10 +62,10 @@ public class MailTests(Programs programs)
         service.StartService();
         Thread.Sleep(2000);
         var connections = Rabbitmqctl("list_connections", "vhost");
+        service.StopService();
         Rabbitmqctl("delete_vhost", vhost);
 
         Assert.DoesNotContain(vhost, connections);
-        service.StopService();
     }
 
     private static string Rabbitmqctl(params string[] arguments)
