@@ -48,8 +48,7 @@ builder.Services.AddSingleton(brokerOptions);
 builder.Services.AddSingleton(sp =>
 {
     var httpClientService = sp.GetRequiredService<ICodServiceHttpClient>();
-    var getMQStoreOptions = httpClientService.GetMQStoreOptionsAsync().Result;
-    return getMQStoreOptions;
+    return httpClientService.GetMQStoreOptionsAsync().Result;
 });
 
 var app = builder.Build();
@@ -111,14 +110,14 @@ app.MapPost("messages/send-formal-message", (
                 foreach (var tag in requiredTags)
                 {
                     var topicName = universalSource.TopicName.ToLower() + tag.Value.ToLower();
-                    producerService.SendMessagerAsync(
+                    producerService.SendMessage(
                         topicName,
                         messageXml.ToString(SaveOptions.DisableFormatting));
                 }
             }
             else
             {
-                producerService.SendMessagerAsync(
+                producerService.SendMessage(
                     universalSource.TopicName.ToLower(),
                     messageXml.ToString(SaveOptions.DisableFormatting));
             }
@@ -137,7 +136,7 @@ app.MapPost("messages/file-watcher-cod", (FileWatcherMessageDto fileWatcherMessa
     }
 
     string messageContent = JsonSerializer.Serialize(fileWatcherMessage);
-    producerService.SendMessagerAsync("cod-service-file-watcher", messageContent);
+    producerService.SendMessage("cod-service-file-watcher", messageContent);
 
     return Results.Ok();
 });

@@ -2,5 +2,5 @@ namespace MQTransportAPI.Services;
 
 public interface IProducerService
 {
-    void SendMessagerAsync(string topicName, string message);
+    void SendMessage(string topicName, string message);
 }

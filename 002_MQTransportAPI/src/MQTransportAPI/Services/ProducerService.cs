@@ -14,7 +14,7 @@ public class ProducerService : IProducerService
         _connectionInitializer = connectionInitializer;
     }
 
-    public void SendMessagerAsync(string topicName, string message)
+    public void SendMessage(string topicName, string message)
     {
         var connectionFactory = _connectionInitializer.InitializeConnectionFactory();
         using var connection = connectionFactory.CreateConnection();
