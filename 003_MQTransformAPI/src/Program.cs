@@ -1,5 +1,4 @@
 using System.Text;
-using CSharpFunctionalExtensions;
 using MQCommonLibrary.Extensions;
 using MQCommonLibrary.HttpClients;
 using MQCommonLibrary.Options;
@@ -48,17 +47,16 @@ app.MapGet(
         var currentDirectory = healthCheckService.GetCurrentDirectoryPath();
         var templatesSourcePath = transformOptions.TemplatesSourcePath;
         var namesOfTemplatesResult = healthCheckService.GetFileNames(currentDirectory, templatesSourcePath);
-        var namesOfTemplatesResultWithoutReturn = (Result)namesOfTemplatesResult;
 
         var healthCheckDto = new HealthCheckDto
         {
-            IsHealth = namesOfTemplatesResultWithoutReturn.IsSuccess,
+            IsHealth = namesOfTemplatesResult.IsSuccess,
             OSPlatformName = OSPlatformExtensions.GetOSPlatformName(),
-            ErrorMessage = namesOfTemplatesResultWithoutReturn.IsFailure ? namesOfTemplatesResultWithoutReturn.Error : null,
+            ErrorMessage = namesOfTemplatesResult.IsFailure ? namesOfTemplatesResult.Error : null,
             NamesOfTemplates = namesOfTemplatesResult.IsSuccess ? namesOfTemplatesResult.Value.ToList() : null,
         };
 
-        if (namesOfTemplatesResultWithoutReturn.IsFailure)
+        if (namesOfTemplatesResult.IsFailure)
         {
             return Results.NotFound(healthCheckDto);
         }
@@ -68,7 +66,7 @@ app.MapGet(
 
 app.MapPost(
     pattern: "transform/result",
-    async Task<Microsoft.AspNetCore.Http.IResult> (
+    async Task<IResult> (
     TransformOptions transformOptions,
     ISourcesStorageService sourcesStorage,
     ITransformerService transformerService,
@@ -117,8 +115,7 @@ app.MapGet(
     "template/list",
     (ISourcesStorageService sourcesStorage) =>
     {
-        var filesNameWithouExtension = sourcesStorage.GetTemplatesFilesNames();
-        return Results.Ok(filesNameWithouExtension);
+        return Results.Ok(sourcesStorage.GetTemplatesFilesNames());
     });
 
 app.MapGet(
@@ -133,8 +130,8 @@ app.MapPut(
     pattern: "template/create",
     async (ISourcesStorageService sourcesStorage, HttpContext httpContext) =>
     {
-        var test = await httpContext.Request.ReadFormAsync();
-        foreach (var file in test.Files)
+        var form = await httpContext.Request.ReadFormAsync();
+        foreach (var file in form.Files)
         {
             var fileName = file.FileName;
             await sourcesStorage.CreateOrRewriteTemplateAsync(fileName, file.OpenReadStream());
@@ -155,8 +152,7 @@ app.MapGet(
     "transform/list",
     (ISourcesStorageService sourcesStorage) =>
     {
-        var filesNameWithouExtension = sourcesStorage.GetTransformsFilesNames();
-        return Results.Ok(filesNameWithouExtension);
+        return Results.Ok(sourcesStorage.GetTransformsFilesNames());
     });
 
 app.MapGet(
@@ -171,8 +167,8 @@ app.MapPut(
     pattern: "transform/create",
     async (ISourcesStorageService sourcesStorage, HttpContext httpContext) =>
     {
-        var test = await httpContext.Request.ReadFormAsync();
-        foreach (var file in test.Files)
+        var form = await httpContext.Request.ReadFormAsync();
+        foreach (var file in form.Files)
         {
             var fileName = file.FileName;
             await sourcesStorage.CreateOrRewriteTransformAsync(fileName, file.OpenReadStream());

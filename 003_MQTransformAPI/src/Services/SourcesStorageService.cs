@@ -45,20 +45,16 @@ public class SourcesStorageService : ISourcesStorageService
     {
         string path = CombineWithinBase(GetTemplatesSourcePath(), fileName);
 
-        using var fileStream = new StreamReader(path);
-        string result = await fileStream.ReadToEndAsync();
-
-        return result;
+        using var reader = new StreamReader(path);
+        return await reader.ReadToEndAsync();
     }
 
     public async Task<string> GetTransformAsStringAsync(string fileName)
     {
         string path = CombineWithinBase(GetTransformsSourcePath(), fileName);
 
-        using var fileStream = new StreamReader(path);
-        string result = await fileStream.ReadToEndAsync();
-
-        return result;
+        using var reader = new StreamReader(path);
+        return await reader.ReadToEndAsync();
     }
 
     public void DeleteTemplate(string fileName)
@@ -90,15 +86,13 @@ public class SourcesStorageService : ISourcesStorageService
     public string[] GetTemplatesFilesNames()
     {
         string[] filePaths = Directory.GetFiles(GetTemplatesSourcePath(), "*.xsl");
-        string[] fileNameWithoutExtensions = filePaths.Select(filePath => Path.GetFileName(filePath)).ToArray();
-        return fileNameWithoutExtensions;
+        return filePaths.Select(filePath => Path.GetFileName(filePath)).ToArray();
     }
 
     public string[] GetTransformsFilesNames()
     {
         string[] filePaths = Directory.GetFiles(GetTransformsSourcePath(), "*.xml");
-        string[] fileNameWithoutExtensions = filePaths.Select(filePath => Path.GetFileName(filePath)).ToArray();
-        return fileNameWithoutExtensions;
+        return filePaths.Select(filePath => Path.GetFileName(filePath)).ToArray();
     }
 
     public string GetTemplatesSourcePath()
