@@ -55,9 +55,9 @@ internal class Program
             MailOptions mailOptions = hostContext.Configuration.GetSection("MailOptions").Get<MailOptions>() ?? new MailOptions();
 
             MessageHandlerOptions messageHandlerOptions = hostContext.Configuration.GetSection("MessageHandlerOptions").Get<MessageHandlerOptions>() ?? new MessageHandlerOptions();
-            MQConnectionOptions RabbitMQOptions = hostContext.Configuration.GetSection("MQConnectionOptions").Get<MQConnectionOptions>() ?? new MQConnectionOptions();
+            MQConnectionOptions mqConnectionOptions = hostContext.Configuration.GetSection("MQConnectionOptions").Get<MQConnectionOptions>() ?? new MQConnectionOptions();
 
-            sc.AddSingleton(RabbitMQOptions);
+            sc.AddSingleton(mqConnectionOptions);
             sc.AddSingleton(environmentVariables);
             sc.AddSingleton(mailOptions);
             sc.AddSingleton(messageHandlerOptions);

@@ -59,7 +59,7 @@ public class SmtpMailClientService : IMailClientService
 
         try
         {
-            using SmtpClient smptClient = new SmtpClient();
+            using SmtpClient smtpClient = new SmtpClient();
             using MailMessage mailMessage = new MailMessage();
 
             // The raw queue message must be XML; recipients and subject are read from it, not from
@@ -85,10 +85,10 @@ public class SmtpMailClientService : IMailClientService
                     _errorHandler.HandleError(ex);
                 }
             }
-            smptClient.Host = _codMailOptions.SMTPHost;
-            smptClient.Port = _codMailOptions.SMTPPort;
-            smptClient.UseDefaultCredentials = false;
-            smptClient.Credentials = _codMailOptions.SMTPAuth switch
+            smtpClient.Host = _codMailOptions.SMTPHost;
+            smtpClient.Port = _codMailOptions.SMTPPort;
+            smtpClient.UseDefaultCredentials = false;
+            smtpClient.Credentials = _codMailOptions.SMTPAuth switch
             {
                 SMTPAuth.NoAuthentication => new NetworkCredential(),
                 SMTPAuth.UseAuthenticationLogin => new NetworkCredential(_codMailOptions.SMTPLogin, _codMailOptions.SMTPPass),
@@ -96,11 +96,11 @@ public class SmtpMailClientService : IMailClientService
                 _ => new NetworkCredential()
             };
             // Values 1 to 3 turn on SSL; 0 and anything from 4 up send in plain text.
-            smptClient.EnableSsl = (int)_codMailOptions.SMTPUseTLS is > 0 and < 4;
+            smtpClient.EnableSsl = (int)_codMailOptions.SMTPUseTLS is > 0 and < 4;
 
             if (_mailOptions.UseCustomTimeout)
             {
-                smptClient.Timeout = _mailOptions.SendTimeout;
+                smtpClient.Timeout = _mailOptions.SendTimeout;
             }
 
             AlternateView alternateView = AlternateView.CreateAlternateViewFromString(transformResult, new ContentType("text/html; charset=UTF-8"));
@@ -126,10 +126,10 @@ public class SmtpMailClientService : IMailClientService
 
             // Synchronous send runs on the consumer's thread and blocks until the server answers
             // or the timeout passes.
-            smptClient.Send(mailMessage);
+            smtpClient.Send(mailMessage);
 
-            string rcipientString = string.Join(", ", mailMessage.To.Select(rcpt => rcpt.Address));
-            _logger.LogInformation("The message successfully sent to: " + rcipientString);
+            string recipientString = string.Join(", ", mailMessage.To.Select(rcpt => rcpt.Address));
+            _logger.LogInformation("The message successfully sent to: " + recipientString);
         }
         catch (SmtpFailedRecipientException ex)
         {
