@@ -7,8 +7,8 @@ namespace MQCommonLibrary.Services.MqConfig;
 
 public class MQConfigService
 {
-    private static readonly string _appSettingsFileName = "MQConfig.json";
-    private static readonly string _mqConfigFilePath = Path.Combine(Directory.GetCurrentDirectory(), _appSettingsFileName);
+    private static readonly string _mqConfigFileName = "MQConfig.json";
+    private static readonly string _mqConfigFilePath = Path.Combine(Directory.GetCurrentDirectory(), _mqConfigFileName);
     private static readonly SemaphoreSlim _semaphore = new (1, 1);
 
     private static readonly JsonSerializerOptions _serializerOptions = new ()
@@ -26,16 +26,16 @@ public class MQConfigService
 
     public Result ConfigFileExists()
     {
-        return File.Exists(_appSettingsFileName)
+        return File.Exists(_mqConfigFileName)
             ? Result.Success()
-            : Result.Failure<GetMessageQueueConfigDto>($"Файл настроек \"{_appSettingsFileName}\" не существует.");
+            : Result.Failure($"Файл настроек \"{_mqConfigFileName}\" не существует.");
     }
 
     public Result<GetMessageQueueConfigDto> ReadFromConfigFile()
     {
-        Result ConfigFileExistsResult = ConfigFileExists();
-        if (ConfigFileExistsResult.IsFailure)
-            throw new InvalidOperationException(ConfigFileExistsResult.Error);
+        Result configFileExistsResult = ConfigFileExists();
+        if (configFileExistsResult.IsFailure)
+            throw new InvalidOperationException(configFileExistsResult.Error);
 
         using var stream = File.Open(_mqConfigFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
@@ -48,7 +48,7 @@ public class MQConfigService
         catch (JsonException)
         {
             return Result.Failure<GetMessageQueueConfigDto>(
-                $"Содержимое файла конфигурационных настроек {_appSettingsFileName} не соответствует формату JSON.");
+                $"Содержимое файла конфигурационных настроек {_mqConfigFileName} не соответствует формату JSON.");
         }
 
         return Result.Success(response);
