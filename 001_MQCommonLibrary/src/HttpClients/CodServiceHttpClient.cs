@@ -29,18 +29,18 @@ public class CodServiceHttpClient: ICodServiceHttpClient
     {
         _logger.LogInformation("Загрузка настроек MQ_STORE из КОД ...");
 
-        var resultStream = await GetMQStoreOptions();
+        var resultStream = await GetMQStoreOptionsStreamAsync();
 
         if (resultStream is { Length: > 0 })
         {
-            return GetMqStoreOptions(ConvertFromWindows1251ToDefault(resultStream));
+            return GetMQStoreOptions(ConvertFromWindows1251ToDefault(resultStream));
         }
 
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(15));
 
         while (await timer.WaitForNextTickAsync())
         {
-            resultStream = await GetMQStoreOptions();
+            resultStream = await GetMQStoreOptionsStreamAsync();
 
             if (resultStream is { Length: > 0 })
             {
@@ -48,10 +48,10 @@ public class CodServiceHttpClient: ICodServiceHttpClient
             }
         }
 
-        return GetMqStoreOptions(ConvertFromWindows1251ToDefault(resultStream));
+        return GetMQStoreOptions(ConvertFromWindows1251ToDefault(resultStream));
     }
 
-    private async Task<MemoryStream?> GetMQStoreOptions()
+    private async Task<MemoryStream?> GetMQStoreOptionsStreamAsync()
     {
         MemoryStream? resultStream = null;
 
@@ -97,7 +97,7 @@ public class CodServiceHttpClient: ICodServiceHttpClient
     {
         _logger.LogInformation("Загрузка настроек ServerOptions из КОД ...");
 
-        var resultStream = await GetCodMailOptions();
+        var resultStream = await GetCodMailOptionsStreamAsync();
 
         if (resultStream is { Length: > 0 })
         {
@@ -108,7 +108,7 @@ public class CodServiceHttpClient: ICodServiceHttpClient
 
         while (await timer.WaitForNextTickAsync())
         {
-            resultStream = await GetCodMailOptions();
+            resultStream = await GetCodMailOptionsStreamAsync();
 
             if (resultStream is { Length: > 0 })
             {
@@ -119,7 +119,7 @@ public class CodServiceHttpClient: ICodServiceHttpClient
         return GetCodMailOptions(ConvertFromWindows1251ToDefault(resultStream));
     }
 
-    private async Task<MemoryStream?> GetCodMailOptions()
+    private async Task<MemoryStream?> GetCodMailOptionsStreamAsync()
     {
         MemoryStream? resultStream = null;
 
@@ -171,7 +171,7 @@ public class CodServiceHttpClient: ICodServiceHttpClient
         return modifiedStream;
     }
 
-    private MQStoreOptions GetMqStoreOptions(Stream iniStream)
+    private MQStoreOptions GetMQStoreOptions(Stream iniStream)
     {
         var options = new MQStoreOptions();
 
