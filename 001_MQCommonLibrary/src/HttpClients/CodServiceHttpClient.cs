@@ -205,14 +205,14 @@ public class CodServiceHttpClient: ICodServiceHttpClient
 
     internal static string DecryptPassword(string password)
     {
-        const byte cardinality = 117;
+        const byte key = 117;
 
         var passwordBytes = Convert.FromBase64String(password);
         var decrypted = new byte[passwordBytes.Length];
 
         for (var i = 0; i < decrypted.Length; ++i)
         {
-            decrypted[i] = (byte)(passwordBytes[i] ^ cardinality);
+            decrypted[i] = (byte)(passwordBytes[i] ^ key);
         }
 
         return System.Text.Encoding.GetEncoding(1251).GetString(decrypted);
