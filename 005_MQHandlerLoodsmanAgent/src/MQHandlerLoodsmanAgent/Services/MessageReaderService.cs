@@ -15,7 +15,7 @@ public class MessageReaderService : IMessageReaderService
     private readonly RabbitMQConnectionService _connectionInitializer;
 
 
-    public MessageReaderService(ILogger<MessageReaderService> logger, MessageReaderOptions messageReaderOptions, MQHandlerLoodsmanAgent.ErrorHandler.ErrorHandler errorHandler, RabbitMQConnectionService connectionInitializer)
+    public MessageReaderService(ILogger<MessageReaderService> logger, MessageReaderOptions messageReaderOptions, ErrorHandler.ErrorHandler errorHandler, RabbitMQConnectionService connectionInitializer)
     {
         _logger = logger;
         _messageReaderOptions = messageReaderOptions;
